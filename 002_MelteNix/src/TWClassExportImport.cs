@@ -1,0 +1,7 @@
+using BaseLibrary;
+using ProtoBuf;
+using ProtoBuf.Data;
+
+namespace MelteNix
+{
+}
