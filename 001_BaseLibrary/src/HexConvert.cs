@@ -116,9 +116,7 @@ namespace BaseLibrary
             var j = 0;
             while (i < bytes)
             {
-                // Reads the table directly, so invalid characters are not rejected the way
-                // FromHex(char) rejects them.
-                data[i] = (byte)((decodeLookup[chars[j]] << 4) | decodeLookup[chars[j + 1]]);
+                data[i] = (byte)((FromHex(chars[j]) << 4) | FromHex(chars[j + 1]));
                 i++;
                 j += 2;
             }

@@ -160,7 +160,7 @@ namespace BaseLibrary
 
         public override bool CanWrite
         {
-            get { return true; }
+            get { return false; }
         }
 
         public override bool CanSeek
@@ -170,7 +170,7 @@ namespace BaseLibrary
 
         public override bool CanRead
         {
-            get { return false; }
+            get { return true; }
         }
 
         public string FileName

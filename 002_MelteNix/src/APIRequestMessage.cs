@@ -77,7 +77,7 @@ namespace MelteNix
         public byte[] EncryptData(byte[] key, MemoryStream theData)
         {
             theData.ResetSimpleStream();
-            var encryptedData = Streamer.CookStream(theData, CompressionMode.Nothing, key, IV);
+            var encryptedData = Streamer.CookStream(theData, CompressionMode.Uncompressed, key, IV);
             return encryptedData.ToArray();
         }
 
@@ -86,7 +86,7 @@ namespace MelteNix
         /// </summary>
         public void DecryptData(byte[] key)
         {
-            MemoryStream reData = Streamer.RawStream(new MemoryStream(RequestData), CompressionMode.Nothing, key, IV);
+            MemoryStream reData = Streamer.RawStream(new MemoryStream(RequestData), CompressionMode.Uncompressed, key, IV);
             RequestData = reData.ToArray();
         }
     }

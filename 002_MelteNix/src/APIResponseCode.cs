@@ -12,5 +12,6 @@ namespace MelteNix
 		Failed,
 		AccessDenied,
 		NeverCalled,
+		RESPONSE_ERROR,
 	}
 }

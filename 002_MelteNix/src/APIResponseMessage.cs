@@ -88,13 +88,13 @@ namespace MelteNix
         public byte[] EncryptData(byte[] key, MemoryStream theData)
         {
             theData.ResetSimpleStream();
-            var encryptedData = Streamer.CookStream(theData, CompressionMode.Nothing, key, IV);
+            var encryptedData = Streamer.CookStream(theData, CompressionMode.Uncompressed, key, IV);
             return encryptedData.ToArray();
         }
 
         public void DecryptData(byte[] key)
         {
-            MemoryStream reData = Streamer.RawStream(new MemoryStream(ResponseData), CompressionMode.Nothing, key, IV);
+            MemoryStream reData = Streamer.RawStream(new MemoryStream(ResponseData), CompressionMode.Uncompressed, key, IV);
             ResponseData = reData.ToArray();
         }
     }

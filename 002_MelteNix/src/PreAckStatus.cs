@@ -13,5 +13,6 @@ namespace MelteNix
         PreviouslyAccepted,
         PastDeadline,
         Failed,
+        Error,
     }
 }

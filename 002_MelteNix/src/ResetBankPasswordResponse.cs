@@ -15,7 +15,8 @@ namespace MelteNix
         {
             Failed,
             NotFound,
-            Success
+            Success,
+            Error
         }
 
         [ProtoMember(1)] 

@@ -12,5 +12,6 @@ namespace MelteNix
 		OK,
         Failed,
         Disabled,
+        None,
     }
 }

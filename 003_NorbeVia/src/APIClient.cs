@@ -40,7 +40,7 @@ namespace NorbeVia
         /// </summary>
         public string ServerURL { get { return bDevMode ? serverURLDEV : serverURL; } }
 
-        private string serverURL = "https://api.service.example/api/webapi";
+        private string serverURL = Environment.GetEnvironmentVariable("API_SERVER_URL") ?? "https://api.service.example/api/webapi";
         private string serverURLDEV = "https://api-dev.service.example/api/webapi";
 
         private static APIClient _instance;
@@ -156,9 +156,10 @@ namespace NorbeVia
                 checkLiveResponseObj.isEnabled = false;
                 checkLiveResponseObj.reasonDisabled = "Failed to get a response checking the status of the server.";
             }
-            // Unpacking runs even after the failure branch, so on a successful unpack the server's
-            // fields replace the isEnabled and reasonDisabled values set just above.
-            responseMessage.UnpackResponse(returnResult);
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return checkLiveResponseObj;
         }
 
@@ -177,7 +178,10 @@ namespace NorbeVia
                 checkLiveResponseObj.isEnabled = false;
                 checkLiveResponseObj.reasonDisabled = "Failed to get a response checking the status of the server.";
             }
-            responseMessage.UnpackResponse(returnResult);
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return checkLiveResponseObj;
         }
 
@@ -197,7 +201,10 @@ namespace NorbeVia
                 checkLiveResponseObj.isEnabled = false;
                 checkLiveResponseObj.reasonDisabled = "Failed to get a response checking the status of the server.";
             }
-            responseMessage.UnpackResponse(returnResult);
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return checkLiveResponseObj;
         }
         public CheckUserResponse CheckUser(string sClientID, string sEFIN)
@@ -460,14 +467,14 @@ namespace NorbeVia
             var bankProductResponseObj = new BankProductResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = bankProductResponseObj };
             var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
-            // Here unpacking runs before the status check, so on failure the success and message
-            // values set below replace whatever the unpack produced.
-            responseMessage.UnpackResponse(returnResult);
-
             if (ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 bankProductResponseObj.success = false;
                 bankProductResponseObj.message = "Failed to get a response.";
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
             }
             return bankProductResponseObj;
         }
@@ -505,8 +512,6 @@ namespace NorbeVia
             var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
             if (ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                // A failed call reports UpdateState.None, so callers cannot tell "no update
-                // available" apart from "could not reach the server".
                 guResponse.Status = UpdateState.None;
             }
             else
