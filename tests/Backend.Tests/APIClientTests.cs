@@ -327,7 +327,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void WithNoServerEachCallGivesItsFailureValue()
+        public async System.Threading.Tasks.Task WithNoServerEachCallGivesItsFailureValue()
         {
             var url = Environment.GetEnvironmentVariable("API_SERVER_URL");
             Environment.SetEnvironmentVariable("API_SERVER_URL", "http://127.0.0.1:" + ApiServerFixture.FreePort() + "/api/webapi");
@@ -352,7 +352,7 @@ namespace Backend.Tests
 
             var message = new APIRequestMessage { Key = offline.UserKey, RequestObject = new EchoRequest { textToEcho = "retry" } };
             message.PackageRequest();
-            Assert.Null(offline.APIRequestAsync(message, true).Result);
+            Assert.Null(await offline.APIRequestAsync(message, true));
             Assert.Equal(APIClient.WebConnectionState.BadButRetry, offline.ConnectionState);
             Assert.InRange(offline.ConnectionRetryTime, DateTime.Now.AddSeconds(50), DateTime.Now.AddSeconds(61));
         }
