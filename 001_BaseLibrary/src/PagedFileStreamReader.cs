@@ -231,7 +231,8 @@ namespace BaseLibrary
                         // Indices are given in file order, which matches the writer's PageIndex.
                         pageInfo.PageIndex = pageList.Count;
                         pageList.Add(pageInfo);
-                        if (pageInfo.PageName != null)
+                        // A repeated name keeps the first page, as the writer does.
+                        if (pageInfo.PageName != null && !namedPages.ContainsKey(pageInfo.PageName))
                             namedPages.Add(pageInfo.PageName, pageInfo);
 
                         rawLength += pageInfo.RawLength;
@@ -245,7 +246,8 @@ namespace BaseLibrary
                         var bookMark = new PagedFileStreamBookMark();
                         bookMark.LoadFromStream(fileStream);
                         bookMarkList.Add(bookMark);
-                        bookMarkDictionary.Add(bookMark.BookMarkName, bookMark);
+                        if (!bookMarkDictionary.ContainsKey(bookMark.BookMarkName))
+                            bookMarkDictionary.Add(bookMark.BookMarkName, bookMark);
                     }
                     //finally switch the state to open
                     state = PagedFileStreamReaderState.Open;
@@ -329,11 +331,13 @@ namespace BaseLibrary
 
         /// <summary>
         /// Checks each page's SHA-1 against its stored hash, then checks the SHA-1 of all page
-        /// hashes joined together against the file hash.
+        /// hashes joined together against the file hash. Reading goes on where it was.
         /// </summary>
         public bool CheckHash()
         {
             bool dataIsOk = true;
+            // The current page's stream is the cached one that is hashed below.
+            long readPosition = memoryStream.Position;
 
             //create a hasher for each page and a hasher for the entire stream
             SHA1 sha1 = SHA1.Create();
@@ -366,9 +370,7 @@ namespace BaseLibrary
                 dataIsOk = false;
             }
 
-            // Resets the sequence, but memoryStream and rawPositionOffset are not cleared.
-            currentPage = null;
-            currentPageIndex = -1;
+            memoryStream.Position = readPosition;
 
             return dataIsOk;
         }
@@ -390,8 +392,7 @@ namespace BaseLibrary
         }
 
         /// <summary>
-        /// Moves to a bookmark's page and offset; rawPositionOffset is not adjusted, so Position
-        /// can be off afterwards.
+        /// Moves to a bookmark's page and offset.
         /// </summary>
         public void GotoBookMark(string bookMarkName)
         {
@@ -403,6 +404,8 @@ namespace BaseLibrary
                 PagedFileStreamPageInfo page = pageList[bookMark.PageIndex];
                 memoryStream = ReadPage(page);
                 currentPageIndex = bookMark.PageIndex;
+                currentPage = page;
+                rawPositionOffset = pageList.Take(currentPageIndex).Where(p => p.PageName == null).Sum(p => (long)p.RawLength);
             }
 
             //Position the page at the correct position of the bookmkark we are moving to.

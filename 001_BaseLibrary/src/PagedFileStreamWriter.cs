@@ -242,18 +242,24 @@ namespace BaseLibrary
 
         bool disposed = false;
 
-        protected virtual void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (!this.disposed)
             {
                 this.disposed = true;
-                if (state== PagedFileStreamWriterState.Open)
+                try
                 {
-                    Close();
+                    if (state== PagedFileStreamWriterState.Open)
+                    {
+                        Close();
+                    }
                 }
-                if (disposing)
+                finally
                 {
-                    fileStream.Dispose();
+                    if (disposing)
+                    {
+                        fileStream.Dispose();
+                    }
                 }
             }
         }
@@ -285,7 +291,9 @@ namespace BaseLibrary
             {
                 bookMark.PageIndex = pageList.Count;
                 bookMarkList.Add(bookMark);
-                bookMarkDictionary.Add(bookMark.BookMarkName, bookMark);
+                // As with named pages, only the first bookmark of a name can be looked up.
+                if (!bookMarkDictionary.ContainsKey(bookMark.BookMarkName))
+                    bookMarkDictionary.Add(bookMark.BookMarkName, bookMark);
             }
             //clear the pendingbookmarglist
             pendingBookMarkList.Clear();

@@ -132,9 +132,10 @@ namespace BaseLibrary
         public static byte[] CalcHash(this Stream stream)
         {
             stream.Position = 0;
-            var hasher = SHA1.Create();
-            var code = hasher.ComputeHash(stream);
-            return code;
+            using (var hasher = SHA1.Create())
+            {
+                return hasher.ComputeHash(stream);
+            }
         }
     }
 }

@@ -169,9 +169,12 @@ namespace BaseLibrary
 
 		public static bool ReadBool(Stream s)
 		{
-			// At the end of the stream ReadByte returns -1, which is not 0, so a missing byte
-			// reads as true instead of throwing.
-			return s.ReadByte() != 0;
+			int b = s.ReadByte();
+			if (b == -1)
+			{
+				throw new Exception("Streamer.ReadBool() expected 1 byte and received 0");
+			}
+			return b != 0;
 		}
 
 		public static int ReadInt32(Stream s)

@@ -144,9 +144,11 @@ namespace Backend.Tests
                 writer.Write(first, 0, first.Length);
                 writer.AddBookMark("second");
                 writer.Write(second, 0, second.Length);
+                writer.AddBookMark("second");
                 writer.FinishCurrentPage();
                 writer.WriteNamedPage("settings", new MemoryStream(Encoding.UTF8.GetBytes("named page")));
                 writer.WriteNamedPage("more", new MemoryStream(new byte[] { 9 }));
+                writer.WriteNamedPage("settings", new MemoryStream(Encoding.UTF8.GetBytes("a repeated name")));
                 writer.Close();
                 finalLength = writer.FinalLength;
                 writtenHash = writer.DataHash;
@@ -162,14 +164,27 @@ namespace Backend.Tests
                 Assert.Equal("named page", Encoding.UTF8.GetString(reader.ReadNamedPage("settings").ToArray()));
 
                 var all = new MemoryStream();
+                all.WriteByte((byte)reader.ReadByte());
+                Assert.True(reader.CheckHash());
                 reader.CopyTo(all);
                 Assert.Equal(first.Concat(second).ToArray(), all.ToArray());
+                Assert.Equal(all.Length, reader.Position);
 
                 Assert.False(reader.TryGotoBookMark("missing"));
                 Assert.True(reader.TryGotoBookMark("second"));
                 Assert.Equal("after the bookmark", new StreamReader(reader).ReadToEnd());
                 reader.GotoBookMark("second");
                 Assert.Equal((int)'a', reader.ReadByte());
+            }
+
+            // Closed through a wrapping writer, the footer is still written.
+            using (var text = new StreamWriter(new PagedFileStreamWriter(fileName, CompressionMode.ZLib)))
+            {
+                text.Write("through a StreamWriter");
+            }
+            using (var reader = new PagedFileStreamReader(fileName))
+            {
+                Assert.Equal("through a StreamWriter", new StreamReader(reader).ReadToEnd());
             }
         }
 
