@@ -256,10 +256,17 @@ namespace NorbeVia
             var requestMessage = GetRequestMessage(checkSchemaRequestObj);
             var checkSchemaResponseObj = new CheckSchemaResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = checkSchemaResponseObj };
-            // The original APIRequestAsync never sets _HttpResponseMessage, so no status check
-            // follows; the unpack gets whatever bytes came back, or null if the send threw.
+            // APIRequestAsync does not record the HTTP response, so only ConnectionState can be
+            // checked here; a non-200 reply still gets unpacked.
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
-            responseMessage.UnpackResponse(returnResult);
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                checkSchemaResponseObj.ResponseCode = APIResponseCode.RESPONSE_ERROR;
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return checkSchemaResponseObj;
         }
 
@@ -457,7 +464,14 @@ namespace NorbeVia
             var getSchemaResponse = new GetSchemaResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = getSchemaResponse };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
-            responseMessage.UnpackResponse(returnResult);
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                getSchemaResponse.ResponseCode = APIResponseCode.RESPONSE_ERROR;
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             
             return getSchemaResponse;
         }
@@ -491,6 +505,10 @@ namespace NorbeVia
             CheckUserUpdateResponse cuUResponse = new CheckUserUpdateResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = cuUResponse };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                return false;
+            }
             responseMessage.UnpackResponse(returnResult);
 
             return cuUResponse.bAllowed;
@@ -534,7 +552,14 @@ namespace NorbeVia
             GetLegacyUpdateResponse luResponse = new GetLegacyUpdateResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = luResponse };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
-            responseMessage.UnpackResponse(returnResult);
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                luResponse.ResponseCode = APIResponseCode.RESPONSE_ERROR;
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
 
             return luResponse;
         }
@@ -553,6 +578,10 @@ namespace NorbeVia
             UpdateBankEnrollResponse beResponse = new UpdateBankEnrollResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = beResponse };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                return false;
+            }
             responseMessage.UnpackResponse(returnResult);
 
             return beResponse.Success;
@@ -564,7 +593,14 @@ namespace NorbeVia
             var configFilesResponseObj = new UploadConfigFilesResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = configFilesResponseObj };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
-            responseMessage.UnpackResponse(returnResult);
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                configFilesResponseObj.ResponseCode = APIResponseCode.RESPONSE_ERROR;
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return configFilesResponseObj;
         }
 
@@ -574,7 +610,14 @@ namespace NorbeVia
             var configFilesResponseObj = new DownloadConfigFilesResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = configFilesResponseObj };
             var returnResult = APIRequestAsync(requestMessage).Result;   // Synchronous I/O call
-            responseMessage.UnpackResponse(returnResult);
+            if (ConnectionState == WebConnectionState.Bad)
+            {
+                configFilesResponseObj.ResponseCode = APIResponseCode.RESPONSE_ERROR;
+            }
+            else
+            {
+                responseMessage.UnpackResponse(returnResult);
+            }
             return configFilesResponseObj;
         }
 

@@ -338,9 +338,18 @@ namespace Backend.Tests
             Assert.Equal("", offline.RequestEchoText());
             Assert.Equal(APIClient.WebConnectionState.Bad, offline.ConnectionState);
             Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.CheckUser("C1", "1").ResponseCode);
-            var live = offline.CheckLive("2026", "IND");
-            Assert.False(live.isEnabled);
-            Assert.False(string.IsNullOrEmpty(live.reasonDisabled));
+            foreach (var live in new[] { offline.CheckLive("2026"), offline.CheckLive("2026", "IND"), offline.CheckLive("2026", "IND", "1040") })
+            {
+                Assert.False(live.isEnabled);
+                Assert.False(string.IsNullOrEmpty(live.reasonDisabled));
+            }
+            Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.CheckSchema("2026", "1.0").ResponseCode);
+            Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.GetSchema("2026", "FED", "1040", "1.0", "1").ResponseCode);
+            Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.GetLegacyUpdate("C1", "1.0", "2026").ResponseCode);
+            Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.UploadConfigFiles(new UploadConfigFilesRequest()).ResponseCode);
+            Assert.Equal(APIResponseCode.RESPONSE_ERROR, offline.DownloadConfigFiles(new DownloadConfigFilesRequest()).ResponseCode);
+            Assert.False(offline.CheckUserUpdate("C1", "WINTAX"));
+            Assert.False(offline.UpdateBankEnroll(BankTable("1"), "Bank"));
             Assert.Equal("Failed to connect during SendTaxReturn.", offline.SendTaxReturn(Return("X", "1", "1")).message);
             Assert.False(offline.BankProductApplication(new BankProductRequest()).success);
             Assert.Equal("failed", offline.GetProgramList("C1", "2026").status);
