@@ -74,14 +74,14 @@ namespace DraviNor
             }
             catch (Exception)
             {
-                return null;
+                return new ClaimsPrincipal();
             }
         }
 
         /// <summary>
         /// Any exception from validation (bad signature, issuer, audience, expiry or malformed
-        /// input) yields false after being appended to the log; an IO error while logging escapes
-        /// the catch.
+        /// input) yields false after being appended to the log; an entry that cannot be written,
+        /// as when another call holds the log, is dropped.
         /// </summary>
         public bool IsValidToken(string authToken)
         {
@@ -119,9 +119,15 @@ namespace DraviNor
                 // appending keeps earlier entries.
                 string errPath = Path.Combine(Path.GetTempPath(), "SELNEREL", "Wintax" + DateTime.Now.ToString("_yyyy-MM") + ".err.log");
 
-                using (StreamWriter sw = new StreamWriter(errPath, append: true))
+                try
                 {
-                    sw.Write(errorMessage.ToString());
+                    using (StreamWriter sw = new StreamWriter(errPath, append: true))
+                    {
+                        sw.Write(errorMessage.ToString());
+                    }
+                }
+                catch (IOException)
+                {
                 }
                 return false;
             }
