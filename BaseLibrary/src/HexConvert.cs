@@ -39,8 +39,8 @@ namespace BaseLibrary
             {
                 // Both cases decode, so "ff" and "FF" give the same byte, although encoding always
                 // writes upper case.
-                decodeLookup[i + 'a'] = (ushort)(i + 10);
-                decodeLookup[i + 'A'] = (ushort)(i + 10);
+                decodeLookup[i + 'a'] = i + 10;
+                decodeLookup[i + 'A'] = i + 10;
             }
         }
 

@@ -119,7 +119,7 @@ namespace BaseLibrary
 
             // The return value is not checked, so a short read leaves the rest of the buffer as
             // zeros.
-            int readLength = fileStream.Read(theBytes, 0, page.CookedLength);
+            fileStream.Read(theBytes, 0, page.CookedLength);
             tempMem.Write(theBytes, 0, page.CookedLength);
 
             var returnMem = Streamer.RawMemoryStream(tempMem, compressMode, encryptionKey, encryptionIV);
@@ -199,8 +199,8 @@ namespace BaseLibrary
             {
                 fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 // Seek to the end to read the footer
-                fileStream.Position = fileStream.Length - 3 ;
-                byte[] d = Streamer.ReadBytes(fileStream, 3);
+                fileStream.Position = fileStream.Length - eofIndicator.Length;
+                byte[] d = Streamer.ReadBytes(fileStream, eofIndicator.Length);
 
                 if (Encoding.ASCII.GetString(d) != eofIndicator)
                 {
@@ -208,10 +208,10 @@ namespace BaseLibrary
                 }
 
                 // 43 bytes before the end: version (4) + data hash (20) + IV (16) + "$PF" (3).
-                fileStream.Position = fileStream.Length - 3 - 40;
+                fileStream.Position = fileStream.Length - eofIndicator.Length - 40;
                 pagedFileStreamVersion = StreamExtensions.ReadInt32Stream(fileStream);
-                dataHash = fileStream.ReadByteArrayData(20);
-                encryptionIV = fileStream.ReadByteArrayData(16);
+                dataHash = fileStream.ReadByteArrayData(Constants.HASH_SIZE);
+                encryptionIV = fileStream.ReadByteArrayData(Constants.INITVECTOR_SIZE);
                 if (pagedFileStreamVersion == 1)
                 {
                     // 56 bytes before the end: the 43 above + page-table start (8) + encrypted
@@ -341,7 +341,7 @@ namespace BaseLibrary
 
             //create a hasher for each page and a hasher for the entire stream
             SHA1 sha1 = SHA1.Create();
-            var composedHash = new MemoryStream(); ;
+            var composedHash = new MemoryStream();
 
 
             foreach (PagedFileStreamPageInfo page in pageList.ToArray())
@@ -360,7 +360,7 @@ namespace BaseLibrary
                     break;
                 }
 
-                composedHash.Write(pageHash, 0, BaseLibrary.Constants.HASH_SIZE);
+                composedHash.Write(pageHash, 0, Constants.HASH_SIZE);
 
             }
 

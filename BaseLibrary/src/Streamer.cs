@@ -62,7 +62,7 @@ namespace BaseLibrary
 		{
 			byte[] b = guid.ToByteArray();
 
-			s.Write(b, 0, 16);
+			s.Write(b, 0, Constants.GUID_SIZE);
 		}
 
 		public static void WriteByte(Stream s, byte value)
@@ -162,7 +162,7 @@ namespace BaseLibrary
         }
         public static Guid ReadGuid(Stream s)
 		{
-			byte[] b = ReadBytes(s, 16);
+			byte[] b = ReadBytes(s, Constants.GUID_SIZE);
 
 			return new Guid(b);
 		}
@@ -179,8 +179,6 @@ namespace BaseLibrary
 
 		public static int ReadInt32(Stream s)
 		{
-			int rv = 0;
-			
 			int iSize = 4;
 			byte[] b = new byte[iSize];
 
@@ -193,14 +191,10 @@ namespace BaseLibrary
 				throw new Exception("DataStream.ReadInt() expected to read " + iSize + " bytes and read " + iBytesRead);
 			}
 
-			rv = BitConverter.ToInt32(b, 0);
-
-			return rv;
+			return BitConverter.ToInt32(b, 0);
         }
         public static uint ReadUInt(Stream s)
         {
-            uint rv = 0;
-
             int iSize = 4;
             byte[] b = new byte[iSize];
 
@@ -211,17 +205,13 @@ namespace BaseLibrary
                 throw new Exception("DataStream.ReadInt() expected to read " + iSize + " bytes and read " + iBytesRead);
             }
 
-            rv = BitConverter.ToUInt32(b, 0);
-
-            return rv;
+            return BitConverter.ToUInt32(b, 0);
         }
         /// <summary>
         /// Identical to ReadUInt.
         /// </summary>
         public static uint ReadUInt32(Stream s)
         {
-            uint rv = 0;
-
             int iSize = 4;
             byte[] b = new byte[iSize];
 
@@ -232,14 +222,10 @@ namespace BaseLibrary
                 throw new Exception("DataStream.ReadInt() expected to read " + iSize + " bytes and read " + iBytesRead);
             }
 
-            rv = BitConverter.ToUInt32(b, 0);
-
-            return rv;
+            return BitConverter.ToUInt32(b, 0);
         }
         public static ushort ReadUInt16(Stream s)
         {
-            ushort rv = 0;
-
             int iSize = 2;
             byte[] b = new byte[iSize];
 
@@ -250,15 +236,11 @@ namespace BaseLibrary
                 throw new Exception("DataStream.ReadUInt16() expected to read " + iSize + " bytes and read " + iBytesRead);
             }
 
-            rv = BitConverter.ToUInt16(b, 0);
-
-            return rv;
+            return BitConverter.ToUInt16(b, 0);
         }
 
         public static long ReadLong(Stream s)
 		{
-			long rv = 0;
-			
 			int iSize = 8;
 			byte[] b = new byte[iSize];
 
@@ -269,9 +251,7 @@ namespace BaseLibrary
 				throw new Exception("DataStream.ReadLong() expected to read " + iSize + " bytes and read " + iBytesRead);
 			}
 
-			rv = BitConverter.ToInt64(b, 0);
-
-			return rv;
+			return BitConverter.ToInt64(b, 0);
 		}
 
 		public static double ReadDouble(Stream s)
@@ -429,7 +409,7 @@ namespace BaseLibrary
         {
             cookedStream.Position = 0;
 
-            MemoryStream resultSteam = null;
+            MemoryStream resultStream = null;
 
             if (encryptionKey != null)
             {
@@ -443,40 +423,33 @@ namespace BaseLibrary
 
                 using (CryptoStream cryptoStream = new CryptoStream(cookedStream, aesManaged.CreateDecryptor(), CryptoStreamMode.Read))
                 {
-                    try
-                    {
-                        cryptoStream.CopyTo(decryptedResult);
-                    }
-                    catch(Exception)
-                    {
-                        throw;
-                    }
+                    cryptoStream.CopyTo(decryptedResult);
 
-                    resultSteam = decryptedResult;
+                    resultStream = decryptedResult;
                 }
                 if (compressMode != CompressionMode.Uncompressed)
                 {
                     MemoryStream uncompressedResult = new MemoryStream();
-                    CompressionUtil.UncompressStream(compressMode, resultSteam, uncompressedResult);
-                    resultSteam = uncompressedResult;
+                    CompressionUtil.UncompressStream(compressMode, resultStream, uncompressedResult);
+                    resultStream = uncompressedResult;
                 }
             }
             else if(compressMode != CompressionMode.Uncompressed)
             {
                 MemoryStream uncompressedResult = new MemoryStream();
                 CompressionUtil.UncompressStream(compressMode, cookedStream, uncompressedResult);
-                resultSteam = uncompressedResult;
+                resultStream = uncompressedResult;
             }
 
             //other cases
-            if(resultSteam == null)
+            if(resultStream == null)
             {
-                resultSteam = new MemoryStream();
-                cookedStream.CopyTo(resultSteam);
+                resultStream = new MemoryStream();
+                cookedStream.CopyTo(resultStream);
             }
 
-            resultSteam.Position = 0;
-            return resultSteam;
+            resultStream.Position = 0;
+            return resultStream;
         }
     }
 }
