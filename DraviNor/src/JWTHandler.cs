@@ -58,19 +58,19 @@ namespace DraviNor
         /// </summary>
         public ClaimsPrincipal GetClaims(string jwtSecurityToken)
         {
-            var claimPrinciple = new ClaimsPrincipal();
+            var claimsPrincipal = new ClaimsPrincipal();
             // A rejected token is already written to the error log by IsValidToken, so the token
             // is validated twice on success.
             if (!IsValidToken(jwtSecurityToken))
             {
-                return claimPrinciple;
+                return claimsPrincipal;
             }
             try
             {
                 var handler = new JwtSecurityTokenHandler();
                 SecurityToken validatedToken;
-                claimPrinciple = handler.ValidateToken(jwtSecurityToken, GetValidationParameters(), out validatedToken);
-                return claimPrinciple;
+                claimsPrincipal = handler.ValidateToken(jwtSecurityToken, GetValidationParameters(), out validatedToken);
+                return claimsPrincipal;
             }
             catch (Exception)
             {
@@ -89,7 +89,7 @@ namespace DraviNor
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
                 var validations = GetValidationParameters();
-                var claimsPrinciple = tokenHandler.ValidateToken(authToken, validations, out SecurityToken validatedToken);
+                tokenHandler.ValidateToken(authToken, validations, out SecurityToken validatedToken);
 
                 return true;
             }

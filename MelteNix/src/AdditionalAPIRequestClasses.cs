@@ -83,7 +83,7 @@ namespace MelteNix
         }
     }
 
-    #region GetPayGstatsRequest
+    #region GetPayGoStatsRequest
     /// <summary>
     /// This API used to Get the User's balance and current Rates
     /// </summary>

@@ -4,7 +4,7 @@ using BaseLibrary;
 
 namespace MelteNix
 {
-    #region Connect to wcf
+    #region Live Check
     /// <summary>
     /// Asks whether filing is live for a tax year, submission category and return type.
     /// </summary>

@@ -94,10 +94,9 @@ namespace NorbeVia
             catch (Exception Ex)
             {
                 WriteException(Ex);
-                EchoResponse temp = new EchoResponse();
                 // A fresh EchoResponse is returned so the caller gets that type's default
                 // textEchoed, not a value from the failed call.
-                return temp.textEchoed;
+                return new EchoResponse().textEchoed;
             }
         }
 
@@ -275,8 +274,7 @@ namespace NorbeVia
             var requestMessage = GetRequestMessage(sendTaxReturnRequest);
             var sendTaxReturnResponseObj = new SendTaxReturnResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = sendTaxReturnResponseObj };
-            byte[] returnResult = null;
-            returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
+            var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
             if (ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 sendTaxReturnResponseObj.success = false;
@@ -293,8 +291,7 @@ namespace NorbeVia
             var requestMessage = GetRequestMessage(request);
             var responseObj = new GetAckCountResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = responseObj };
-            byte[] returnResult = null;
-            returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
+            var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
 
             if (ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
@@ -310,8 +307,7 @@ namespace NorbeVia
             var requestMessage = GetRequestMessage(getAcksRequest);
             var getAcksResponseObj = new GetAcksResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = getAcksResponseObj };
-            byte[] returnResult = null;
-            returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
+            var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
             if (ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 getAcksResponseObj.ResponseCode = APIResponseCode.RESPONSE_ERROR;
@@ -326,8 +322,7 @@ namespace NorbeVia
             var requestMessage = GetRequestMessage(getAcksRequest);
             var verifyAcksResponseObj = new VerifyAcksResponse();
             APIResponseMessage responseMessage = new APIResponseMessage { ResponseObject = verifyAcksResponseObj };
-            byte[] returnResult = null;
-            returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
+            var returnResult = APIRequestAsyncV2(requestMessage).Result;   // Synchronous I/O call
             if(ConnectionState == WebConnectionState.Bad || _HttpResponseMessage == null || _HttpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 verifyAcksResponseObj.ResponseCode = APIResponseCode.RESPONSE_ERROR;
